@@ -18,11 +18,3 @@ public enum ChunkType
     LineBreak,
     InlineObject
 }
-
-/// <summary>
-/// Delegate for rendering an inline object (image, file, link) as a VNode.
-/// </summary>
-public delegate VNode InlineObjectRenderHandler(
-    InlineNode node,
-    IReadOnlyList<Annotation> annotations,
-    Style segmentStyle);

@@ -110,10 +110,10 @@ public static class DocumentHtmlExporter
         foreach (var chunk in chunks)
         {
             // A text chunk advances the offset by its length and a line break by 1. An inline
-            // object adds 0 here.
+            // object adds 1 here, as in the flat text.
             int chunkLen = chunk.Type == ChunkType.Text ? chunk.Text.Length
                          : chunk.Type == ChunkType.LineBreak ? 1
-                         : 0;
+                         : 1;
             int chunkStart = currentOffset;
             int chunkEnd = currentOffset + chunkLen;
 
@@ -132,7 +132,7 @@ public static class DocumentHtmlExporter
             {
                 // localStart and localLen select the part of this chunk that lies inside
                 // [clipStart, clipEnd). A clip value of -1 leaves that side open.
-                if (chunkStart < clipStart) localStart = clipStart - chunkStart;
+                if (chunkStart < clipStart) { localStart = clipStart - chunkStart; localLen -= localStart; }
                 if (clipEnd >= 0 && chunkEnd > clipEnd) localLen = clipEnd - chunkStart - localStart;
                 if (localLen <= 0) { currentOffset = chunkEnd; continue; }
             }
@@ -179,9 +179,9 @@ public static class DocumentHtmlExporter
 
         if (tag != null) sb.Append($"</{tag}>");
 
-        // A clipped paragraph ends its plain text with a line break. The trailing break is later
+        // Every paragraph ends its plain text with a line break. The trailing break is later
         // removed by TrimEnd.
-        if (needsClip) plain.AppendLine();
+        plain.AppendLine();
     }
 
     /// <summary>将文本内容与 annotation 标记渲染到元素</summary>
@@ -394,7 +394,7 @@ public static class DocumentHtmlExporter
         int endFragment = headerBytes + fragFull.Length;
 
         header = headerTemplate
-            .Replace("<<<<<<<<1", headerLength.ToString("D10"))
+            .Replace("<<<<<<<<1", headerBytes.ToString("D10"))
             .Replace("<<<<<<<<2", endHtml.ToString("D10"))
             .Replace("<<<<<<<<3", startFragment.ToString("D10"))
             .Replace("<<<<<<<<4", endFragment.ToString("D10"));

@@ -3,6 +3,7 @@ using System.Text;
 using ALBELOR.NUI;
 using ALBELOR.RichDoc.Model;
 using ALBELOR.UI.React;
+using DOM = ALBELOR.UI.React.DOM;
 
 namespace ALBELOR.RichDoc;
 
@@ -192,8 +193,8 @@ public class DocumentRenderer
                             objectVNode = customRenderer(chunk.InlineNode, chunk.Annotations, combinedStyleObject); // Styles weiterreichen!
 
                         // The custom renderer gets the first try, and returning null passes the
-                        // node to the built-in path. That path throws NotSupportedException for
-                        // every node type.
+                        // node to the built-in path. That path draws images and mentions and throws
+                        // NotSupportedException for every other node type.
                         objectVNode ??= RenderInlineObject(chunk.InlineNode, combinedStyleObject);
 
                         vNodes.Add(objectVNode.WithMeta(chunk.SourcePos));
@@ -326,8 +327,13 @@ public class DocumentRenderer
         _ => Styles.PL24
     };
 
-    private static VNode RenderInlineObject(InlineNode node, Style? currentStyles) =>
-        throw new NotSupportedException($"InlineNode-Typ {node.GetType().Name} kann nicht gerendert werden.");
+    private static VNode RenderInlineObject(InlineNode node, Style? currentStyles) => node switch
+    {
+        ImageInlineNode image => DOM.Div(currentStyles).WithCustomTag("img")
+            .WithCustomAttributes($@"src=""{WebUtility.HtmlEncode(image.Url)}"" alt="""" {Editor.NotContentEditable}"),
+        MentionNode mention => DOM.FlowText($"@{mention.DisplayName}", currentStyles).WithCustomAttributes(Editor.NotContentEditable),
+        _ => throw new NotSupportedException($"InlineNode-Typ {node.GetType().Name} kann nicht gerendert werden.")
+    };
 
     /// <summary>
     /// Annotation types are compared case-insensitively, so "Bold" and "BOLD" both map to bold.
