@@ -50,8 +50,8 @@ public class UIHost(Func<VNode> render)
         if (node.OnFocusOut != null) html.Append(" data-focusout");
         if (node.Attributes != null) html.Append(' ').Append(node.Attributes);
         html.Append('>');
-        if (VoidTags.Contains(node.Tag)) return;
         if (node.RegisteredJS != null) scripts.Add([id, node.RegisteredJS.Code]);
+        if (VoidTags.Contains(node.Tag)) return;
         html.Append(node.Text != null ? WebUtility.HtmlEncode(node.Text) : node.Html);
         for (int i = 0; i < (node.Children?.Length ?? 0); i++)
             Write(node.Children![i], $"{id}-{i}", html);

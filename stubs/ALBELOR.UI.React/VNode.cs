@@ -55,6 +55,7 @@ public record struct VNodePos(VNode Node, int Offset);
 
 public static class UIContext
 {
+    [ThreadStatic]
     internal static (VNodePos Focus, VNodePos Anchor)? PendingSelection;
 
     /// <summary>After this render, the page puts the selection here.</summary>
