@@ -41,7 +41,10 @@ public static class DocumentMarkdownSerializer
 
     static bool IsListItem(ParagraphNode paragraph) => paragraph.Type is ParaType.Bullet or ParaType.Sequence;
 
-    /// <summary>Each mark is written where it starts or stops applying, so a mark toggles at most once at any offset.</summary>
+    /// <summary>
+    /// Each mark is written where it starts or stops applying, so a mark toggles at most once at any
+    /// offset; marks close in the reverse of the order they open, so they nest where they can.
+    /// </summary>
     static string SerializeInline(ParagraphNode paragraph)
     {
         StringBuilder md = new();
@@ -50,12 +53,15 @@ public static class DocumentMarkdownSerializer
 
         void SetMarks(int at)
         {
-            foreach (var (type, openMark, closeMark) in Marks)
+            foreach (bool opening in new[] { false, true })
             {
-                bool on = paragraph.Annotations.Any(a => a.Type == type && a.Start.Offset <= at && at < a.End.Offset);
-                if (on == open.Contains(type)) continue;
-                md.Append(on ? openMark : closeMark);
-                if (on) open.Add(type); else open.Remove(type);
+                foreach (var (type, openMark, closeMark) in opening ? Marks : Marks.Reverse())
+                {
+                    bool on = paragraph.Annotations.Any(a => a.Type == type && a.Start.Offset <= at && at < a.End.Offset);
+                    if (on != opening || on == open.Contains(type)) continue;
+                    md.Append(on ? openMark : closeMark);
+                    if (on) open.Add(type); else open.Remove(type);
+                }
             }
         }
 

@@ -31,24 +31,28 @@ public static class DOM
 
     /// <summary>
     /// Once per type: names each null static Style field of T "{Type}_{Field}", then adds the rules
-    /// of T's Rule[] and Keyframes properties to the stylesheet.
+    /// of T's Rule[] and Keyframes properties to the stylesheet. T's static constructor runs first,
+    /// so a T that registers itself there is named before any other thread reads its styles; no lock
+    /// is held meanwhile, as T's rules may start another style class's constructor.
     /// </summary>
     public static void RegisterStyles<T>()
     {
+        RuntimeHelpers.RunClassConstructor(typeof(T).TypeHandle);
         lock (Registered)
-        {
             if (!Registered.Add(typeof(T))) return;
-            foreach (FieldInfo field in typeof(T).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
-                if (field.FieldType == typeof(Style) && field.GetValue(null) == null)
-                    field.SetValue(null, new Style($"{typeof(T).Name}_{field.Name}"));
-            object styles = Activator.CreateInstance(typeof(T), true)!;
-            foreach (PropertyInfo property in typeof(T).GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
-            {
-                object? value = property.GetValue(styles);
-                if (value is Rule[] rules) StyleSheet.AddRange(rules.Select(rule => rule.ToString()));
-                else if (value is Keyframes keyframes) StyleSheet.Add(keyframes.ToString());
-            }
+        foreach (FieldInfo field in typeof(T).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+            if (field.FieldType == typeof(Style) && field.GetValue(null) == null)
+                field.SetValue(null, new Style($"{typeof(T).Name}_{field.Name}"));
+        object styles = Activator.CreateInstance(typeof(T), true)!;
+        List<string> rules = [];
+        foreach (PropertyInfo property in typeof(T).GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+        {
+            object? value = property.GetValue(styles);
+            if (value is Rule[] ruleSet) rules.AddRange(ruleSet.Select(rule => rule.ToString()));
+            else if (value is Keyframes keyframes) rules.Add(keyframes.ToString());
         }
+        lock (Registered)
+            StyleSheet.AddRange(rules);
     }
 
     public static Rule[] RuleSet(params Rule[] rules) => rules;

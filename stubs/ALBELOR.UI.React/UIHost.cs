@@ -9,29 +9,28 @@ namespace ALBELOR.UI.React;
 
 public class UIHost(Func<VNode> render)
 {
-    static readonly HashSet<string> VoidTags = ["img", "br", "hr", "input"];
+    static readonly HashSet<string> VoidTags = ["img", "br"];
     readonly Dictionary<(Type, object), object> states = [];
     readonly Dictionary<string, VNode> nodes = [];
     readonly List<string[]> scripts = [];
     object? selection;
 
-    public VNode? Root { get; private set; }
     public string Html { get; private set; } = "";
 
     /// <summary>Renders the tree and writes it as HTML; each element's id is its path of child indices.</summary>
     public VNode Render()
     {
         UIContext.PendingSelection = null;
-        Root = render().Expand(states);
+        VNode root = render().Expand(states);
         nodes.Clear();
         scripts.Clear();
         StringBuilder html = new();
-        Write(Root, "n", html);
+        Write(root, "n", html);
         Html = html.ToString();
         selection = UIContext.PendingSelection is var (focus, anchor) && IdOf(focus.Node) is string f && IdOf(anchor.Node) is string a
             ? new { focus = f, focusOffset = focus.Offset, anchor = a, anchorOffset = anchor.Offset }
             : null;
-        return Root;
+        return root;
     }
 
     string? IdOf(VNode node) => nodes.FirstOrDefault(pair => pair.Value == node).Key;
@@ -155,17 +154,25 @@ function morph(old, next) {
   children.forEach((c, i) => old.childNodes[i] ? morph(old.childNodes[i], c) : old.append(c));
 }
 
-function charOffset(editable, node, offset) {
+// A caret as its block (the editable's child) and the character offset in that block.
+function caretOf(editable, node, offset) {
+  if (node === editable) return [Math.min(offset, editable.childNodes.length - 1), 0];
+  let block = node;
+  while (block.parentNode !== editable) block = block.parentNode;
   const range = document.createRange();
-  range.setStart(editable, 0);
+  range.setStart(block, 0);
   range.setEnd(node, offset);
-  return range.toString().length;
+  return [[...editable.childNodes].indexOf(block), range.toString().length];
 }
 
-function fromCharOffset(editable, n) {
-  const walker = document.createTreeWalker(editable, NodeFilter.SHOW_TEXT);
-  for (let t; (t = walker.nextNode());) { if (n <= t.length) return [t, n]; n -= t.length; }
-  return [editable, editable.childNodes.length];
+function fromCaret(editable, [index, n]) {
+  const block = editable.childNodes[index] || editable.lastChild;
+  const walker = document.createTreeWalker(block, NodeFilter.SHOW_TEXT);
+  for (let t; (t = walker.nextNode());) {
+    if (n < t.length || n === t.length && t.parentElement.isContentEditable) return [t, n];
+    n -= t.length;
+  }
+  return [block, block.childNodes.length];
 }
 
 // Text offset in a node that holds text; before (0) or after (1) any other node.
@@ -179,9 +186,10 @@ function apply(update) {
   if (!update.html) return;
   updating = true;
   const sel = getSelection(), active = document.activeElement;
-  const kept = active && active.isContentEditable && sel.rangeCount && active.contains(sel.anchorNode)
-    ? [active.id, charOffset(active, sel.anchorNode, sel.anchorOffset), charOffset(active, sel.focusNode, sel.focusOffset)]
+  const kept = active && active.isContentEditable && sel.rangeCount && active.contains(sel.anchorNode) && active.contains(sel.focusNode)
+    ? [active.id, caretOf(active, sel.anchorNode, sel.anchorOffset), caretOf(active, sel.focusNode, sel.focusOffset)]
     : null;
+  const caretNodes = [sel.anchorNode, sel.focusNode].map(node => [node, node && node.data]);
   style.textContent = update.css;
   const template = document.createElement('template');
   template.innerHTML = update.html;
@@ -190,9 +198,9 @@ function apply(update) {
   if (update.selection) {
     anchor = point(update.selection.anchor, update.selection.anchorOffset);
     focus = point(update.selection.focus, update.selection.focusOffset);
-  } else if (kept && !(sel.rangeCount && app.contains(sel.anchorNode) && app.contains(sel.focusNode))) {
-    anchor = fromCharOffset(at(kept[0]), kept[1]);
-    focus = fromCharOffset(at(kept[0]), kept[2]);
+  } else if (kept && caretNodes.some(([node, data]) => !node.isConnected || node.data !== data)) {
+    anchor = fromCaret(at(kept[0]), kept[1]);
+    focus = fromCaret(at(kept[0]), kept[2]);
   }
   if (focus) {
     const element = focus[0].nodeType === 3 ? focus[0].parentElement : focus[0];

@@ -1,7 +1,5 @@
 // Stand-in for the ALBELOR UI framework's VNode tree (ALBELOR.UI.React): only the members that
 // RichDoc calls, plus what the page host (UIHost.cs) needs to write a tree as HTML.
-using System.Net;
-
 namespace ALBELOR.UI.React;
 
 /// <summary>One node of the tree: exactly one DOM node in the page.</summary>
