@@ -86,7 +86,17 @@ public class Editor
     
 
     static JSFunc JSCode;
-    public static string DebugJSPath = null;
+    static string DebugPath = null;
+
+    /// <summary>
+    /// Setting the path runs the static constructor first, so the file is loaded here and its code
+    /// replaces the embedded one from the next render on.
+    /// </summary>
+    public static string DebugJSPath
+    {
+        get => DebugPath;
+        set { DebugPath = value; if (LoadDebugJSCode() is string code) JSCode = new(code); }
+    }
 
     static JsonSerializerOptions JsonOptions = new()
     {
@@ -95,8 +105,8 @@ public class Editor
     };
 
     /// <summary>
-    /// The JS is loaded once per process: a file at DebugJSPath wins when set before first use,
-    /// otherwise the embedded resource is required and its absence throws here.
+    /// The embedded JS is loaded once per process and its absence throws here; a file set as
+    /// DebugJSPath takes its place.
     /// </summary>
     static Editor()
     {
@@ -135,11 +145,13 @@ public class Editor
     }
 
     /// <summary>
-    /// Returns false after writing the markdown back.
+    /// Returns false after writing the markdown back. The written markdown counts as seen, so the
+    /// next render keeps the live document.
     /// </summary>
     bool FocusOut()
     {
         string md = DocumentMarkdownSerializer.Serialize(EditState.DocumentState.Document);
+        InitialMarkDown = md;
         MDSetter(md);
 
         return false;
@@ -323,10 +335,10 @@ public class Editor
                         SelectionInfo sel = action.Selection;
                         NodePos? focus = PosFromNodePath(sel.FocusPath);
                         // If only one end of the reported selection resolves, it serves as both
-                        // anchor and focus.
+                        // anchor and focus; if neither does, the engine's selection is kept.
                         NodePos? anchor = PosFromNodePath(sel.AnchorPath) ?? focus;
-                        focus ??= anchor.Value;
-                        inputSelection = new(anchor.Value, focus.Value);
+                        focus ??= anchor;
+                        if (anchor.HasValue) inputSelection = new(anchor.Value, focus.Value);
 
                         SelectionInfo targetSel = action.TargetSelection;
                         if (targetSel != null)

@@ -1,3 +1,4 @@
+using System.Reflection;
 using ALBELOR.RichDoc.Model;
 using ALBELOR.UI.React;
 using Xunit;
@@ -49,6 +50,21 @@ public class EditorTests
 
         ed.HandleEdit(Batch(Input("formatBold", null, [0, 0, 1])));
         Assert.Same(doc, ed.EditState.DocumentState.Document);
+
+        // A reported selection that maps to no rendered node leaves the engine's selection in use.
+        ed.HandleEdit(Batch(Input("insertText", "X", [9, 0, 0])));
+        Assert.Equal("HXld", ed.EditState.DocumentState.Document.FlatText());
+    }
+
+    [Fact]
+    public void DebugScriptPathReplacesTheEmbeddedScript()
+    {
+        string file = Path.GetTempFileName();
+        File.WriteAllText(file, "// debug script");
+        Editor.DebugJSPath = file;
+
+        object? code = typeof(Editor).GetField("JSCode", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
+        Assert.Equal(new JSFunc("// debug script"), code);
     }
 
     [Fact]
