@@ -109,11 +109,9 @@ public static class DocumentHtmlExporter
         int currentOffset = 0;
         foreach (var chunk in chunks)
         {
-            // A text chunk advances the offset by its length and a line break by 1. An inline
-            // object adds 1 here, as in the flat text.
-            int chunkLen = chunk.Type == ChunkType.Text ? chunk.Text.Length
-                         : chunk.Type == ChunkType.LineBreak ? 1
-                         : 1;
+            // A text chunk advances the offset by its length; a line break or an inline object by 1,
+            // as in the flat text.
+            int chunkLen = chunk.Type == ChunkType.Text ? chunk.Text.Length : 1;
             int chunkStart = currentOffset;
             int chunkEnd = currentOffset + chunkLen;
 
