@@ -545,9 +545,7 @@ public class Editor
 
     public NodePos? PosFromNodePath(int[] path)
     {
-        var res = NodeFromPath(RenderedRootNode, path);
-        var node = res.node;
-        var index = res.index;
+        var (node, index) = NodeFromPath(RenderedRootNode, path);
 
         // Only nodes rendered with NodePos metadata map back to the model. The offset is added to
         // that node's starting offset.
