@@ -154,8 +154,8 @@ public class DocumentEngine(DocumentIdProvider ids)
             start += length;
         }
         if (paragraph.Children.Count == 0) paragraph.Children.Add(new TextNode { Id = ids.NextId() });
-        NodePos to0 = ToNodePos(paragraph, from);
-        operations.AddRange(removed.Select(node => new RemoveNodeOperation(node.Id, to0)));
+        NodePos deletedAt = ToNodePos(paragraph, from);
+        operations.AddRange(removed.Select(node => new RemoveNodeOperation(node.Id, deletedAt)));
         paragraph.Annotations = MoveAnnotations(paragraph.Annotations, x => x <= from ? x : x >= to ? x - (to - from) : from);
     }
 
