@@ -43,5 +43,5 @@ public class Styles
 
     static Rule U(Style style, string css) =>
         Def(style, css.Split(';').Select(declaration => declaration.Split(':', 2))
-                      .Select(pair => (object)new Declaration(pair[0], pair[1])).ToArray());
+                      .Select(pair => new Declaration(pair[0], pair[1])).ToArray());
 }
